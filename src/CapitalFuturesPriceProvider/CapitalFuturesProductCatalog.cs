@@ -1,0 +1,8 @@
+namespace CapitalFutures.PriceProvider;
+
+internal enum CapitalFuturesProductKind
+{
+    LargeTaiwanIndex,
+    MiniTaiwanIndex,
+    MicroTaiwanIndex
+}
