@@ -469,6 +469,63 @@ public partial class MainWindow : Window
         }
     }
 
+    private void EnsureReplyAndCenter()
+    {
+        if (_reply is null)
+        {
+            _reply = new SKReplyLib();
+            _reply.OnReplyMessage += OnReplyMessage;
+        }
+        _center ??= new SKCenterLib();
+    }
+
+    private void EnsureQuote()
+    {
+        _quote ??= new SKQuoteLib();
+        if (_quoteCallbacksRegistered)
+        {
+            return;
+        }
+        _quote.OnConnection += Quote_OnConnection;
+        _quote.OnNotifyQuoteLONG += Quote_OnNotifyQuoteLong;
+        _quote.OnNotifyTicksLONG += Quote_OnNotifyTicksLong;
+        _quote.OnNotifyCommodityListWithTypeNo += Quote_OnNotifyCommodityListWithTypeNo;
+        _quoteCallbacksRegistered = true;
+    }
+
+    private void ResetQuoteMonitorState(bool discardSubscriptions)
+    {
+        if (_quote is not null && _quoteCallbacksRegistered)
+        {
+            _quote.OnConnection -= Quote_OnConnection;
+            _quote.OnNotifyQuoteLONG -= Quote_OnNotifyQuoteLong;
+            _quote.OnNotifyTicksLONG -= Quote_OnNotifyTicksLong;
+            _quote.OnNotifyCommodityListWithTypeNo -= Quote_OnNotifyCommodityListWithTypeNo;
+        }
+        // Late callbacks of the old SKQuoteLib are ignored by Quote_OnConnection's ReferenceEquals guard.
+        _quote = null;
+        _quoteCallbacksRegistered = false;
+        _quoteMonitorRequested = false;
+        _quoteConnected = false;
+        _quoteReady = false;
+        _quoteReadyCompletion?.TrySetResult(false);
+        _quoteReadyCompletion = null;
+        _futuresStockListCompletion?.TrySetResult(false);
+        _futuresStockListCompletion = null;
+        _futuresCatalog.Reset();
+        if (!discardSubscriptions)
+        {
+            return;
+        }
+        // Forget the source-side subscriptions so that StartProviderAsync requests the clients' symbols again.
+        _activeSymbols.Clear();
+        _activeSymbolsByCallbackAlias.Clear();
+        _symbolsByLiveTickPage.Clear();
+        _symbolsByStockIndex.Clear();
+        _nextLiveTickPage = 0;
+        _snapshotQuotePage = -1;
+    }
+
     private async Task<bool> EnsureQuoteMonitorAsync()
     {
         EnsureQuote();

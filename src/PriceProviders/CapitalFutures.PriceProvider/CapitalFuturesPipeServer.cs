@@ -15,7 +15,7 @@ internal sealed class CapitalFuturesPipeServer : IDisposable
     public const string PipeName = "Ralrevel.PriceProvider.CapitalFutures.v1";
     public static readonly string ProviderVersion = typeof(CapitalFuturesPipeServer).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
 
-    private readonly Func<CapitalFuturesLoginSettings, Task<bool>> _ensureProviderStartedAsync;
+    private readonly Func<CapitalFuturesLoginSettings?, Task<bool>> _ensureProviderStartedAsync;
     private readonly Func<string, Task<CapitalFuturesSymbolResolution>> _resolveProviderSymbolAsync;
     private readonly Func<string, Task<bool>> _ensureSubscribedAsync;
     private readonly Func<Task> _reconcileSubscriptionsAsync;
@@ -33,7 +33,7 @@ internal sealed class CapitalFuturesPipeServer : IDisposable
     private string _lastError = "";
 
     public CapitalFuturesPipeServer(
-        Func<CapitalFuturesLoginSettings, Task<bool>> ensureProviderStartedAsync,
+        Func<CapitalFuturesLoginSettings?, Task<bool>> ensureProviderStartedAsync,
         Func<string, Task<CapitalFuturesSymbolResolution>> resolveProviderSymbolAsync,
         Func<string, Task<bool>> ensureSubscribedAsync,
         Func<Task> reconcileSubscriptionsAsync,
