@@ -117,7 +117,7 @@ public class SKQuoteLib
         var index = IndexOf(bstrStockNo);
         if (index < 0)
         {
-            return _rows is null ? StubCodes.NotMonitoring : StubCodes.UnknownSymbol;
+            return MissingSymbolCode;
         }
 
         var fields = _rows![index];
@@ -132,7 +132,7 @@ public class SKQuoteLib
         var indexes = bstrStockNos.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(IndexOf).ToArray();
         if (indexes.Any(index => index < 0))
         {
-            return _rows is null ? StubCodes.NotMonitoring : StubCodes.UnknownSymbol;
+            return MissingSymbolCode;
         }
 
         psPageNo = Math.Max((short)0, psPageNo);
@@ -159,6 +159,8 @@ public class SKQuoteLib
 
     public int SKQuoteLib_GetMarketPriceTS() => MarketPriceMarker;
 
+    private int MissingSymbolCode => _rows is null ? StubCodes.NotMonitoring : StubCodes.UnknownSymbol;
+
     private int IndexOf(string symbol) =>
         _rows?.FindIndex(fields => string.Equals(fields[0], symbol?.Trim(), StringComparison.OrdinalIgnoreCase)) ?? -1;
 
@@ -168,7 +170,7 @@ public class SKQuoteLib
     {
         if (index < 0)
         {
-            return _rows is null ? StubCodes.NotMonitoring : StubCodes.UnknownSymbol;
+            return MissingSymbolCode;
         }
 
         var fields = _rows![index];
