@@ -208,6 +208,7 @@ public partial class MainWindow : Window
                 ? CapitalFuturesProviderSettings.LoadReadOnly(_settingsPath)
                 : CapitalFuturesProviderSettings.LoadFromPath(_settingsPath);
         AppendLogLine("已讀取設定檔：" + _settings.FilePath);
+        if (_settings.LoadError.Length > 0) AppendLogLine("設定檔讀取失敗，改為唯讀以免覆寫：" + _settings.LoadError);
         if (_diagnosticMode)
         {
             AppendLogLine("診斷模式：設定檔唯讀，略過 Provider discovery 註冊；仍沿用正式 mutex，禁止與正式 Provider 同時執行。");
@@ -659,7 +660,7 @@ public partial class MainWindow : Window
                 foreach (var requestedSymbol in requestedSymbols)
                 {
                     _activeSymbols.Remove(requestedSymbol);
-                    _snapshotsBySymbol.Remove(requestedSymbol);
+                    lock (_snapshotSync) { _snapshotsBySymbol.Remove(requestedSymbol); }
                     if (_quoteRowsBySymbol.Remove(requestedSymbol, out var rollbackRow)) _quoteRows.Remove(rollbackRow);
                 }
                 _lastError = "RequestLiveTick failed: " + liveTickCode.ToString(CultureInfo.InvariantCulture);
@@ -1154,13 +1155,13 @@ public partial class MainWindow : Window
                 if (token.IsCancellationRequested) return;
                 _quoteReconnectScheduled = false;
                 _nextQuoteReconnectAt = null;
+                _quoteReconnectFailureCount++;
                 AppendLogLine("嘗試重新連線群益報價主機。");
                 var recovered = await StartProviderAsync(
                     forceReconnect: true,
                     recoveryToken: token);
                 if (!recovered && !token.IsCancellationRequested)
                 {
-                    _quoteReconnectFailureCount++;
                     ScheduleQuoteReconnect("前次自動恢復尚未成功");
                 }
             }));

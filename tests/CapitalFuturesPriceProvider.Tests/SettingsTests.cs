@@ -30,7 +30,7 @@ public class SettingsTests : IDisposable
     }
 
     [Fact]
-    public void Read_only_settings_refuse_Save_and_an_unreadable_file_gives_empty_settings()
+    public void Read_only_settings_refuse_Save_and_an_unreadable_file_gives_empty_settings_that_do_not_overwrite_it()
     {
         var path = Path.Combine(_folder, "broken.json");
         File.WriteAllText(path, "{ not json");
@@ -39,6 +39,9 @@ public class SettingsTests : IDisposable
 
         Assert.Equal("", settings.CapitalFutures.UserId);
         Assert.Throws<InvalidOperationException>(settings.Save);
+        Assert.Equal("{ not json", File.ReadAllText(path));
+
+        Assert.Throws<InvalidOperationException>(CapitalFuturesProviderSettings.LoadFromPath(path).Save);
         Assert.Equal("{ not json", File.ReadAllText(path));
     }
 

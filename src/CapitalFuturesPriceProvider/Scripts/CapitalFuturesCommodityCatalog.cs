@@ -257,9 +257,9 @@ internal sealed class CapitalFuturesCommodityCatalog
             return null;
         }
 
-        var exchangeCode = spreadCommodity.ExchangeCode
-            .Split('/', StringSplitOptions.RemoveEmptyEntries)
-            .LastOrDefault()
+        var exchangeLegs = spreadCommodity.ExchangeCode.Split('/', StringSplitOptions.RemoveEmptyEntries);
+        var isNearLeg = string.Equals(spreadCommodity.NativeSymbol.Split('/')[0].Trim(), fallbackSymbol, StringComparison.OrdinalIgnoreCase);
+        var exchangeCode = (isNearLeg ? exchangeLegs.FirstOrDefault() : exchangeLegs.LastOrDefault())
             ?.Trim()
             .ToUpperInvariant() ?? "";
 

@@ -121,25 +121,25 @@ internal sealed class CapitalFuturesPipeServer : IDisposable
         _log("Ralrevel 連線服務已啟動。");
         while (!cancellationToken.IsCancellationRequested)
         {
-            NamedPipeServerStream pipe = new(
-                PipeName,
-                PipeDirection.InOut,
-                NamedPipeServerStream.MaxAllowedServerInstances,
-                PipeTransmissionMode.Byte,
-                PipeOptions.Asynchronous);
-
+            NamedPipeServerStream? pipe = null;
             try
             {
+                pipe = new(
+                    PipeName,
+                    PipeDirection.InOut,
+                    NamedPipeServerStream.MaxAllowedServerInstances,
+                    PipeTransmissionMode.Byte,
+                    PipeOptions.Asynchronous);
                 await pipe.WaitForConnectionAsync(cancellationToken).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
             {
-                pipe.Dispose();
+                pipe?.Dispose();
                 break;
             }
             catch (Exception ex)
             {
-                pipe.Dispose();
+                pipe?.Dispose();
                 _lastError = ex.Message;
                 _log("Ralrevel 連線服務異常：" + ex.Message);
                 if (!cancellationToken.IsCancellationRequested)
@@ -752,6 +752,11 @@ internal sealed class CapitalFuturesPipeServer : IDisposable
     public void Dispose()
     {
         _shutdown.Cancel();
+        foreach (CapitalFuturesPipeClient client in _clients.Values)
+        {
+            client.Dispose();
+        }
+
         _shutdown.Dispose();
     }
 

@@ -22,6 +22,9 @@ namespace CapitalFutures.PriceProvider
         [IgnoreDataMember]
         public bool IsReadOnly { get; private set; }
 
+        [IgnoreDataMember]
+        public string LoadError { get; private set; } = "";
+
         public static CapitalFuturesProviderSettings Load()
         {
             return LoadFromPath(
@@ -69,9 +72,9 @@ namespace CapitalFutures.PriceProvider
                 settings.Normalize();
                 return settings;
             }
-            catch
+            catch (Exception ex)
             {
-                return new CapitalFuturesProviderSettings { FilePath = filePath, IsReadOnly = readOnly };
+                return new CapitalFuturesProviderSettings { FilePath = filePath, IsReadOnly = true, LoadError = ex.Message };
             }
         }
 
@@ -79,7 +82,9 @@ namespace CapitalFutures.PriceProvider
         {
             if (IsReadOnly)
             {
-                throw new InvalidOperationException("Diagnostic settings are read-only.");
+                throw new InvalidOperationException(LoadError.Length > 0
+                    ? "Settings file could not be read, so it is not overwritten: " + LoadError
+                    : "Diagnostic settings are read-only.");
             }
 
             var path = string.IsNullOrWhiteSpace(FilePath)
