@@ -573,7 +573,7 @@ public partial class MainWindow : Window
 
         _futuresCatalog.Reset();
         _futuresStockListCompletion = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-        var code = _quote.SKQuoteLib_RequestStockList((short)2);
+        var code = _quote.SKQuoteLib_RequestStockList(2);
         _lastApiMessage = "RequestStockList(2)=" + code.ToString(CultureInfo.InvariantCulture);
         AppendLogLine("RequestStockList(期貨) 回傳：" + FormatReturnCode(code));
         if (code != 0)
