@@ -1,7 +1,6 @@
 using System.Drawing;
 using System.Windows;
 using System.Windows.Forms;
-using CapitalFutures.PriceProvider;
 using Application = System.Windows.Application;
 
 namespace CapitalFutures.PriceProvider;
@@ -16,7 +15,7 @@ public partial class App : Application
 
     protected override void OnStartup(StartupEventArgs e)
     {
-        var settingsArg = CapitalFuturesRuntimeOptions.Parse(e.Args);
+        var runtimeOptions = CapitalFuturesRuntimeOptions.Parse(e.Args);
         _mutex = new Mutex(true, MutexName, out var isNew);
         if (!isNew)
         {
@@ -24,7 +23,7 @@ public partial class App : Application
             return;
         }
 
-        if (!settingsArg.DiagnosticMode)
+        if (!runtimeOptions.DiagnosticMode)
         {
             ProviderIdentityRegistration.TryRegister();
         }
@@ -33,7 +32,7 @@ public partial class App : Application
 
         base.OnStartup(e);
 
-        _mainWindow = new MainWindow(settingsArg.SettingsPath, settingsArg.DiagnosticMode);
+        _mainWindow = new MainWindow(runtimeOptions.SettingsPath, runtimeOptions.DiagnosticMode);
         Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background,
             new Action(_mainWindow.StartBackgroundServices));
         _notifyIcon = new NotifyIcon
