@@ -47,7 +47,7 @@ internal static class ProviderIdentityRegistration
         var manifest = BuildManifest(updatedAt, exePath, workingDirectory);
         var json = JsonConvert.SerializeObject(manifest, Newtonsoft.Json.Formatting.Indented);
         var sha256 = WriteManifest(manifestPath, json);
-        WriteRegistry(manifestPath, exePath, "Ralrevel.PriceProvider.CapitalFutures.v1", updatedAt, sha256);
+        WriteRegistry(manifestPath, exePath, CapitalFuturesPipeServer.PipeName, updatedAt, sha256);
     }
 
     private static object BuildManifest(DateTimeOffset generatedAt, string exePath, string workingDirectory)
@@ -77,8 +77,8 @@ internal static class ProviderIdentityRegistration
             {
                 name = ProtocolName,
                 major = ProtocolMajor,
-                pipeName = "Ralrevel.PriceProvider.CapitalFutures.v1",
-                pipePath = @"\\.\pipe\Ralrevel.PriceProvider.CapitalFutures.v1"
+                pipeName = CapitalFuturesPipeServer.PipeName,
+                pipePath = @"\\.\pipe\" + CapitalFuturesPipeServer.PipeName
             },
             capabilities = CapitalFuturesProviderCapabilityContract.BuildQuoteCapabilities(),
             controlActions = new
